@@ -145,6 +145,17 @@ public class My_USB : MonoBehaviour {
 	void Start () {
 		My = this;
 		Main.Restore ();
+		usb_auto_open = Main.Get (MainEnum.usb_auto_flag.ToString ()) == "True";
+		string vid = Main.Get (MainEnum.usb_vendorID.ToString ()), pid = Main.Get (MainEnum.usb_productID.ToString ());
+		myVendorID = (vid != "") ? vid : myVendorID;
+		myProductID = (pid != "") ? pid : myProductID;
+		gameObject_Panel_USB = GameObject.Find ("Canvas").transform.Find ("Panel_USB").gameObject;
+		input_V_ID = gameObject_Panel_USB.transform.Find ("InputFieldVendorID").GetComponent<InputField> ();
+		input_P_ID = gameObject_Panel_USB.transform.Find ("InputFieldProductID").GetComponent<InputField> ();
+		tagle_usb_auto = gameObject_Panel_USB.transform.Find ("ToggleAuto").GetComponent<Toggle> ();
+		input_V_ID.text = myVendorID;
+		input_P_ID.text = myProductID;
+		tagle_usb_auto.isOn = usb_auto_open;
 		seirialPortObj = GameObject.Find ("SeirialPortObj");
 		usb_port = seirialPortObj.GetComponent<SerialPortUtilityPro> ();
 		usbMyState = UsbMyState.GetList;
