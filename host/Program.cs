@@ -3,6 +3,7 @@
 // commands from standard input, one a line, until the input ends. See README.md for the commands.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -92,18 +93,14 @@ static class Program {
                 ParameterInfo[] ps = m.GetParameters();
                 if (m.Name != w[0] || ps.Length != w.Length - 1) continue;
                 object[] args = ps.Length == 0 ? null : new[] { Convert.ChangeType(w[1], ps[0].ParameterType, CultureInfo.InvariantCulture) };
-                try {
-                    m.Invoke(target, args);
-                } catch (TargetInvocationException e) {
-                    Console.WriteLine(e.InnerException.GetType().Name + ": " + e.InnerException.Message + "\n" + e.InnerException.StackTrace);
-                }
+                Engine.Run(() => m.Invoke(target, args));
                 return;
             }
         }
         throw new ArgumentException("no method " + w[0]);
     }
 
-    static System.Collections.Generic.IEnumerable<object> Targets(GameObject go) {
+    static IEnumerable<object> Targets(GameObject go) {
         foreach (Component c in go.GetComponents<Component>()) yield return c;
         yield return go;
     }

@@ -59,6 +59,9 @@ public class ServerTests {
         d.Expect("S0100\r\nR0200\r\n");
         h.Type("gui Bad");
         h.Expect("Canvas/TextMessage: Receive data format error");
+        h.Type("call Canvas/bad.umh PointerUp");
+        h.Expect("Canvas/TextMessage: Transmission data format error");
+        d.Expect("X0100\r\n");
     }
 
     [Fact]
@@ -144,6 +147,8 @@ public class ServerTests {
         d.Send(Encoding.ASCII.GetBytes("\r\nADC_START01\r\n0002\r\n\x01\x02\x03\x04\r\n"));
         h.Expect("ADC_START01.bin: create file");
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(h.Ueme + "/ADC_START01.bin"));
+        d.Send(Encoding.ASCII.GetBytes("\r\nADC_START/../../x\r\n0001\r\nab\r\n"));
+        h.Expect("x.bin: invalid file name");
     }
 
     [Fact]
@@ -173,12 +178,14 @@ public class ServerTests {
         h.Start("call Canvas/Panel_SelectFile OnClick_LIST", "show");
         h.Expect("Canvas/Panel_SelectFile/Scroll_Files/b.umh/InputField: B");
         h.Type("set Canvas/Panel_SelectFile/Scroll_Files/b.umh/Toggle true", "set Canvas/Panel_SelectFile/Scroll_Files/b.umh/InputField Bee",
-            "set Canvas/Panel_SelectFile/Scroll_Files/a.umh/InputField", "call Canvas/Panel_SelectFile OnClick_EXEC");
+            "set Canvas/Panel_SelectFile/Scroll_Files/a.umh/InputField", "call Canvas/Panel_SelectFile OnClick_EXEC",
+            "call Canvas/Panel_SelectFile OnClick_LIST", "set Canvas/Panel_SelectFile/Scroll_Files/b.umh/InputField Bea",
+            "call Canvas/Panel_SelectFile OnClick_EXEC");
         h.Quit();
         Assert.False(File.Exists(h.Ueme + "/a.umh"));
         Assert.Equal("b.umh", File.ReadAllText(h.Ueme + "/ueme_dir.txt").Trim());
         h.Start("show");
-        h.Expect("Canvas/b.umh/Text: Bee");
+        h.Expect("Canvas/b.umh/Text: Bea");
     }
 
     [Fact]
@@ -194,6 +201,16 @@ public class ServerTests {
         h.Expect("Canvas/TextMessage: Not connected to USB");
         h.Quit();
         Assert.StartsWith("A,1890,1050,300,50\n", File.ReadAllText(h.Ueme + "/a.umh"));
+    }
+
+    [Fact]
+    public void S12_ButtonsOutsideTheScreenAreMovedInsideAndSavedThere() {
+        using Host h = new Host();
+        File.WriteAllText(h.Ueme + "/a.umh", "A,1800,2000,200,50\r\nS01\r\n");
+        File.WriteAllText(h.Ueme + "/ueme_dir.txt", "a.umh\r\n");
+        h.Start("call Canvas/Panel_SelectFile OnClick_MOVE", "call Canvas/Panel_SelectFile OnClick_EXEC");
+        h.Quit();
+        Assert.StartsWith("A,1670,980,200,50\n", File.ReadAllText(h.Ueme + "/a.umh"));
     }
 
     [Fact]

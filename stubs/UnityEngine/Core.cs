@@ -130,8 +130,6 @@ namespace UnityEngine {
         public Vector3 position { get; set; }
         public Transform parent { get; private set; }
         public Transform root { get { return parent == null ? this : parent.root; } }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
 
         // A child by name, inactive too; a path such as "a/b" goes down several levels.
         public Transform Find(string path) {

@@ -140,8 +140,8 @@ namespace UnityEngine {
             if (m != null && !b.gameObject.destroyed) Run(() => m.Invoke(b, null));
         }
 
-        // As the engine does, an exception in a script is logged and the frame goes on.
-        private static void Run(Action action) {
+        // Runs script code as the engine does: an exception in it is logged and the frame goes on.
+        public static void Run(Action action) {
             try {
                 action();
             } catch (Exception e) {

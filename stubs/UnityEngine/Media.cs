@@ -13,7 +13,6 @@ namespace UnityEngine {
     // Every frame is the image file, decoded once on the first Play.
     public class WebCamTexture : Texture {
         private Texture2D frame;
-        public bool isPlaying { get; private set; }
 
         public static WebCamDevice[] devices {
             get {
@@ -31,12 +30,12 @@ namespace UnityEngine {
             }
             width = frame.width;
             height = frame.height;
-            isPlaying = true;
         }
 
-        public void Pause() { isPlaying = false; }
+        // The frames are the same image whether playing or not.
+        public void Pause() { }
 
-        public void Stop() { isPlaying = false; }
+        public void Stop() { }
 
         public Color[] GetPixels() { return frame.GetPixels(); }
     }
@@ -105,11 +104,10 @@ namespace UnityEngine {
         internal float[] data;
         internal Action reading;
         public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        private int channels;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, data = new float[lengthSamples * channels] };
         }
 
         // Copies data.Length values from offsetSamples on, wrapping around the clip's end.
