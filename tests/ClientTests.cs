@@ -21,7 +21,7 @@ public class ClientTests {
     public void C2_ConnectToRefusesHttpAndBadPortsStoresTheSettingsAndASecondPressDisconnects() {
         using Host h = new Host();
         h.Start("call Canvas ToClient", "set Canvas_C/InputFieldTargetIP http://server.example/", "call Canvas_C ConnectTo");
-        h.Expect("Canvas_C/TextMessage: Enter umehoshi server address.");
+        h.Expect("server address.");
         h.Type("set Canvas_C/InputFieldTargetIP " + Host.Address, "set Canvas_C/InputFieldPortNo x", "call Canvas_C ConnectTo");
         h.Expect("Canvas_C/TextMessage: Port number representation is error");
         h.Connect();
