@@ -559,7 +559,8 @@ public class MyColor {
 
 public class StreamRW {
 
-    private static byte[] bufferFirstLine = new byte[2000];
+    [ThreadStatic]
+    private static byte[] bufferFirstLine;
     private static Encoding encoding = new System.Text.UTF8Encoding(false);
 
     public byte[] buffer;
@@ -583,6 +584,9 @@ public class StreamRW {
             return true;
         }
         int readSize = stream.Read(buffer, offset, requestSize);
+        if (readSize == 0) {
+            throw new Exception("TCP receive stream closed");
+        }
         offset += readSize;
         requestSize = buffer.Length - offset;
         return requestSize == 0;
@@ -654,11 +658,13 @@ public class StreamRW {
     public static string FirstReadLine(Stream stream, ref bool flag) {
         int index = 0;
         int a = 0;
+        if (bufferFirstLine == null) bufferFirstLine = new byte[2000];
         while (flag) {
             a = stream.ReadByte();
             if (a == -1) {
                 throw new Exception("TCP receive stream closed");
             }
+            if (index == bufferFirstLine.Length) Array.Resize(ref bufferFirstLine, index * 2);
             bufferFirstLine[index++] = (byte)a;
             if (a == 0x0a) {
                 if (index - 2 >= 0) {
@@ -695,6 +701,9 @@ public class StreamRW {
         int offset = 0;
         while (size > 0) {
             int readSize = stream.Read(buffs, offset, size);
+            if (readSize == 0) {
+                throw new Exception("TCP receive stream closed");
+            }
             offset += readSize;
             size -= readSize;
         }

@@ -90,8 +90,10 @@ public class FileData
         {
             Debug.Log("Scroll_Files:load error:" + e.Message);
         }
-
-        sr.Close();
+        finally
+        {
+            sr.Close();
+        }
     }
 
     // ファイルの内容を文字列の配列にして返す
@@ -107,9 +109,9 @@ public class FileData
             while (!sr.EndOfStream)
             {
                 string ss = sr.ReadLine();
-                // Only lines starting with S, R, G, E or T pass the check, and any other line is
-                // still added. An empty line throws here, and the catch then returns an empty
-                // array, so nothing is sent.
+                // Only lines starting with S, R, G, E or T pass the check. Any other line, or an
+                // empty one, throws here, and the catch then returns an empty array, so nothing is
+                // sent.
                 switch (ss[0])
                 {
                     case 'S':
@@ -120,8 +122,7 @@ public class FileData
                         break;
                     default:
                         ServerTcp.self.text_message.text = "Transmission data format error";
-                        new System.Exception("Transmission data format error");
-                        break;
+                        throw new System.Exception("Transmission data format error");
                 }
                 slist.Add(ss);
             }
@@ -131,7 +132,10 @@ public class FileData
             Debug.Log("Scroll_Files:load error:" + e.Message);
             return new string[0];
         }
-        sr.Close();
+        finally
+        {
+            sr.Close();
+        }
         return slist.ToArray();
     }
 

@@ -65,12 +65,10 @@ public class Main : MonoBehaviour
 		if (Main.Get(MainEnum.usb_auto_flag.ToString()) == "") {
 			Main.Put(MainEnum.usb_auto_flag.ToString(), "False"); 
 		}
-		// A stored vendor or product ID equal to this exact value is replaced by the My_USB
-		// default. Any other stored value is kept.
-		if (Main.Get(MainEnum.usb_vendorID.ToString()) == "04D8") { 
+		if (Main.Get(MainEnum.usb_vendorID.ToString()) == "") { 
 			Main.Put(MainEnum.usb_vendorID.ToString(), My_USB.myVendorID); 
 		}
-		if (Main.Get(MainEnum.usb_productID.ToString()) == "EC27") { 
+		if (Main.Get(MainEnum.usb_productID.ToString()) == "") { 
 			Main.Put(MainEnum.usb_productID.ToString(), My_USB.myProductID); 
 		}
 		if (Main.Get(MainEnum.ip_local_idx.ToString()) == "") {

@@ -241,6 +241,8 @@ public class MyWebCamera : MonoBehaviour {
 			RenderTexture.active = rt;
 			t2Dw.ReadPixels (new Rect (0,0, rt.width,rt.height), 0, 0);
 			t2Dw.Apply();
+			RenderTexture.active = currentRT;
+			Destroy (rt);
 		}
 		if (t2d != null) {
 			drowFrame (t2d, new Color (0f, 1f, 1f, 1f));
@@ -249,6 +251,8 @@ public class MyWebCamera : MonoBehaviour {
 			RenderTexture.active = rt;
 			t2Dw.ReadPixels (new Rect (0,0, rt.width,rt.height), 0, 0);
 			t2Dw.Apply();
+			RenderTexture.active = currentRT;
+			Destroy (rt);
 		}
 		RenderTexture.active = currentRT;
 		rawImage.texture = t2Dw;
@@ -298,14 +302,14 @@ public class MyWebCamera : MonoBehaviour {
 			for (int y = 0; y < tex.height; y++) {
 				for (int x = 0; x < tex.width; x++) {
 					Color s = tex.GetPixel (x,y );
-					t.SetPixel (y,x, s);
+					t.SetPixel (y, tex.width - x-1, s);
 				}
 			}
 		}else if  (rotate == 2) {
 			for (int y = 0; y < tex.height; y++) {
 				for (int x = 0; x < tex.width; x++) {
 					Color s = tex.GetPixel (x,y);
-					t.SetPixel (x, tex.height - y-1, s);
+					t.SetPixel (tex.width - x-1, tex.height - y-1, s);
 				}
 			}
 		}

@@ -128,9 +128,9 @@ public class My_Sound : MonoBehaviour
             if (recordSize < this.buffers[this.idx_buffers].Length) return;
             this.button_sound.GetComponent<Image>().color = defaultColor;
 
-            // Copies 4096 samples starting at the current head. If the head is near the end of the
-            // clip, GetData wraps around to the start.
-            this.recordAudioClip.GetData(this.buffers[this.idx_buffers], this.recordHead);
+            // Copies the 4096 samples that end at the current head, the freshly recorded ones. Near the
+            // clip's start they begin at its end, and GetData wraps around to the start.
+            this.recordAudioClip.GetData(this.buffers[this.idx_buffers], (this.recordHead - this.buffers[this.idx_buffers].Length + this.recordAudioClip.samples) % this.recordAudioClip.samples);
 
             this.recordSize = 0;
 
@@ -139,7 +139,14 @@ public class My_Sound : MonoBehaviour
             System.Threading.Tasks.Task.Run(
                 ()=>{this.sendBuffer(this.idx_buffers);})
             .ContinueWith(task =>
-            { });
+            {
+                // A failed send never reaches its own decrement, so it is counted off here.
+                if (task.IsFaulted)
+                {
+                    Debug.Log(task.Exception.ToString());
+                    this.number_used_buffers--;
+                }
+            });
 
 		}
     }
@@ -177,9 +184,9 @@ public class My_Sound : MonoBehaviour
         // slot of the 5-buffer ring.
         this.idx_buffers = next_idx_buffers;
 
-        // The queue depth picks the threshold: with 2 to 5 buffers in use, i is 0 to 3. When fewer
-        // than 2 are in use, every buffer is sent.
-        int i = this.number_used_buffers - 1 - 1;
+        // The queue depth picks the threshold: with 2 to 5 buffers in use, i is 0 to 3, and with more
+        // it stays at 3. When fewer than 2 are in use, every buffer is sent.
+        int i = System.Math.Min(this.number_used_buffers - 1 - 1, varThresholds.Length - 1);
         if (i >= 0)
         {
             float v = variance(buffers[idx_buffers]);
@@ -252,6 +259,7 @@ public class My_Sound : MonoBehaviour
         }
         else
         {
+            if (this.micDeviceName != "" && Microphone.IsRecording(this.micDeviceName)) Microphone.End(this.micDeviceName);
             this.IsRecording = false;
             this.button_sound.GetComponent<Image>().color = defaultColor;
         }

@@ -250,7 +250,7 @@ public class My_USB : MonoBehaviour {
 			yield return new WaitForSeconds (Time.fixedDeltaTime / N);
 		}
 	}
-	public void FixedUpdat () {
+	public void FixedUpdate () {
 		if (usb_port == null)
 			return;
 		if (usb_port.name == null)
@@ -259,14 +259,15 @@ public class My_USB : MonoBehaviour {
 			return;
 		}
 		if (usb_port.IsOpened () == true) {
-			read_update ();
+			StartCoroutine (read_update ());
 		}
 	}
 
 	private void Update () {
 		try {
 			SubReciveActionIfUsbData ();
-		} catch (Exception) {
+		} catch (Exception e) {
+			Debug.Log (e.ToString ());
 		}
 		if (usbMyState == UsbMyState.RequestResset) {
 			usbMsg = "アプリの再起動が必要です";

@@ -69,12 +69,26 @@ public sealed class Host : IDisposable {
 
     public bool Exited(int seconds) { return process.WaitForExit(seconds * 1000); }
 
-    // Starts the server on a free port, opens the client scene over it and connects the client to the server.
-    public void Connect() {
+    // The files that the program holds open now.
+    public List<string> OpenFiles() {
+        List<string> files = new List<string>();
+        foreach (string fd in Directory.GetFileSystemEntries("/proc/" + process.Id + "/fd")) {
+            try { files.Add(File.ResolveLinkTarget(fd, false)?.FullName); } catch (IOException) { }
+        }
+        return files;
+    }
+
+    public static int FreePort() {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
+        return port;
+    }
+
+    // Starts the server on a free port, opens the client scene over it and connects the client to the server.
+    public void Connect() {
+        int port = FreePort();
         Type("set Canvas/InputFieldPortNo " + port, "call Canvas StartServer", "call Canvas ToClient",
             "set Canvas_C/InputFieldTargetIP " + Address, "set Canvas_C/InputFieldPortNo " + port, "call Canvas_C ConnectTo");
         Expect("Canvas/ButtonStart/Text: STOP");

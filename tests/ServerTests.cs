@@ -1,7 +1,11 @@
 // The server scene's jobs (S1–S13 of JOBS.md), each run through the start as a user runs it.
+using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using StbImageSharp;
 using Xunit;
 
 public class ServerTests {
@@ -20,6 +24,8 @@ public class ServerTests {
         string config = File.ReadAllText(h.Dir + "/data/config.txt");
         Assert.Contains("usb_auto_flag,False", config);
         Assert.Contains("ip_local_idx,0", config);
+        Assert.Contains("usb_vendorID,04D8", config);
+        Assert.Contains("usb_productID,EC27", config);
     }
 
     [Fact]
@@ -32,6 +38,22 @@ public class ServerTests {
         h.Expect("Canvas_C/ButtonConnect/Text: Connect");
         h.Type("call Canvas StartServer");
         h.Expect("Canvas/ButtonStart/Text: STOP");
+    }
+
+    [Fact]
+    public void S2_AClientThatClosesInsideAFileOrASoundBlockIsLetGo() {
+        using Host h = new Host();
+        int port = Host.FreePort();
+        h.Start("set Canvas/InputFieldPortNo " + port);
+        foreach (string head in new[] { "fa.jpg 100", "Baudio 16384" }) {
+            h.Type("call Canvas StartServer");
+            h.Expect("Canvas/ButtonStart/Text: STOP");
+            using (TcpClient c = new TcpClient(Host.Address, port)) {
+                c.GetStream().Write(Encoding.ASCII.GetBytes(head + "\r\n0123456789"));
+            }
+            h.Expect("Canvas/TextMessage: TCP receive stream closed");
+            h.Expect("Canvas/ButtonStart/Text: Start");
+        }
     }
 
     [Fact]
@@ -61,7 +83,8 @@ public class ServerTests {
         h.Expect("Canvas/TextMessage: Receive data format error");
         h.Type("call Canvas/bad.umh PointerUp");
         h.Expect("Canvas/TextMessage: Transmission data format error");
-        d.Expect("X0100\r\n");
+        h.Type("gui Lamp");
+        d.Expect("S0100\r\nR0200\r\nS0100\r\nR0200\r\n");
     }
 
     [Fact]
@@ -105,6 +128,26 @@ public class ServerTests {
     }
 
     [Fact]
+    public void S7_TheFirstSoundBlockHoldsTheSamplesJustRecorded() {
+        using Host h = new Host();
+        int port = Host.FreePort();
+        h.Env["UNITY_MIC"] = Host.Data("mic.wav");
+        h.Start("set Canvas/InputFieldPortNo " + port, "call Canvas StartServer");
+        h.Expect("Canvas/ButtonStart/Text: STOP");
+        using TcpClient c = new TcpClient(Host.Address, port) { ReceiveTimeout = 15000 };
+        Stream s = c.GetStream();
+        h.Type("wait 0.5", "call My_Sound do_on_off_mic_system");
+        StringBuilder head = new StringBuilder();
+        for (int b; (b = s.ReadByte()) != '\n'; ) head.Append((char)b);
+        Assert.Equal("Baudio 16384\r", head.ToString());
+        byte[] block = new byte[16384];
+        s.ReadExactly(block);
+        float[] samples = new float[4096];
+        Buffer.BlockCopy(block, 0, samples, 0, block.Length);
+        Assert.True(samples.Count(v => v != 0) > 3500);
+    }
+
+    [Fact]
     public void S8_MicrophoneChoiceStepsThroughTheDevices() {
         using (Host h = new Host()) {
             h.Start("call My_Sound do_on_off_mic_system");
@@ -126,12 +169,29 @@ public class ServerTests {
         h.Start("call MyWebCamera ChangeCamera");
         h.Expect("Canvas/TextMessage: Camera:cam.png");
         h.Expect("Canvas/ButtonCamera/Text: Off Camera");
+        h.Type("wait 0.3");
+        ImageResult upright = h.Picture("Canvas/RawImage");
         h.Type("call MyWebCamera doRoate", "wait 0.3");
-        StbImageSharp.ImageResult picture = h.Picture("Canvas/RawImage");
+        ImageResult picture = h.Picture("Canvas/RawImage");
         Assert.Equal(48, picture.Width);
         Assert.Equal(64, picture.Height);
+        h.Type("call MyWebCamera doRoate", "wait 0.3");
+        AssertHalfTurnOf(upright, h.Picture("Canvas/RawImage"));
+        h.Type("call MyWebCamera doRoate", "wait 0.3");
+        AssertHalfTurnOf(picture, h.Picture("Canvas/RawImage"));
         h.Type("call MyWebCamera ChangeCamera");
         h.Expect("Canvas/ButtonCamera/Text: On Camera");
+    }
+
+    // Each quarter of the camera picture has its own colour: the quarters at the top are compared with the opposite ones.
+    private static void AssertHalfTurnOf(ImageResult a, ImageResult b) {
+        Assert.Equal(a.Width, b.Width);
+        foreach (int x in new[] { a.Width / 4, a.Width * 3 / 4 }) {
+            int y = a.Height / 4;
+            for (int c = 0; c < 3; c++) {
+                Assert.InRange(b.Data[((b.Height - 1 - y) * b.Width + b.Width - 1 - x) * 3 + c] - a.Data[(y * a.Width + x) * 3 + c], -40, 40);
+            }
+        }
     }
 
     [Fact]
@@ -173,10 +233,11 @@ public class ServerTests {
     public void S12_ListSavesUseAndLabelsAndAnEmptiedLabelDeletesItsFile() {
         using Host h = new Host();
         File.WriteAllText(h.Ueme + "/a.umh", "A,100,200,200,50\r\nS01\r\n");
-        File.WriteAllText(h.Ueme + "/b.umh", "B,100,300,200,50\r\nS02\r\n");
+        File.WriteAllText(h.Ueme + "/b.umh", "B,100,300\r\nS02\r\n");
         File.WriteAllText(h.Ueme + "/ueme_dir.txt", "a.umh\r\n");
         h.Start("call Canvas/Panel_SelectFile OnClick_LIST", "show");
         h.Expect("Canvas/Panel_SelectFile/Scroll_Files/b.umh/InputField: B");
+        Assert.DoesNotContain(h.OpenFiles(), f => f != null && f.EndsWith("/b.umh"));
         h.Type("set Canvas/Panel_SelectFile/Scroll_Files/b.umh/Toggle true", "set Canvas/Panel_SelectFile/Scroll_Files/b.umh/InputField Bee",
             "set Canvas/Panel_SelectFile/Scroll_Files/a.umh/InputField", "call Canvas/Panel_SelectFile OnClick_EXEC",
             "call Canvas/Panel_SelectFile OnClick_LIST", "set Canvas/Panel_SelectFile/Scroll_Files/b.umh/InputField Bea",
