@@ -254,7 +254,6 @@ public class MyWebCamera : MonoBehaviour {
 			RenderTexture.active = currentRT;
 			Destroy (rt);
 		}
-		RenderTexture.active = currentRT;
 		rawImage.texture = t2Dw;
 		rawImage.gameObject.SetActive(true);
         Destroy(t2d); t2d=null;

@@ -138,7 +138,7 @@ public class ServerTests {
         Stream s = c.GetStream();
         h.Type("wait 0.5", "call My_Sound do_on_off_mic_system");
         StringBuilder head = new StringBuilder();
-        for (int b; (b = s.ReadByte()) != '\n'; ) head.Append((char)b);
+        for (int b; (b = s.ReadByte()) != '\n' && b != -1; ) head.Append((char)b);
         Assert.Equal("Baudio 16384\r", head.ToString());
         byte[] block = new byte[16384];
         s.ReadExactly(block);
