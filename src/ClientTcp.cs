@@ -38,7 +38,7 @@ public class ClientTcp : MonoBehaviour {
     // ネットワーク スレッド
 
     private Thread mythread = null;
-    private string targrt_http = "http://files.example/up/ume/ume_android01.html";
+    private string target_http = "http://files.example/up/ume/ume_android01.html";
     private string target_IP = "192.168.0.99";
     private int tcp_port = 59154;
     private bool _isRunning = false;
@@ -64,7 +64,7 @@ public class ClientTcp : MonoBehaviour {
 
         canvasObject = GameObject.Find("Canvas_C");
         panel_object = canvasObject.transform.Find("Panel").gameObject;
-        panel_object.GetComponent<Image>().color = MyColor.TCP_CLIENT_DEFAUL;
+        panel_object.GetComponent<Image>().color = MyColor.TCP_CLIENT_DEFAULT;
 
         GameObject obj = canvasObject.transform.Find("TextHost").gameObject;
         textHost = obj.GetComponent<Text>();
@@ -148,16 +148,16 @@ public class ClientTcp : MonoBehaviour {
 
     IEnumerator GetHtmlData() {
         _isRunning = true;
-        UnityWebRequest req = UnityWebRequest.Get(targrt_http);
+        UnityWebRequest req = UnityWebRequest.Get(target_http);
         yield return req.SendWebRequest();
-        string targrt_dir = "";
-        int idx = targrt_http.LastIndexOf("/");
+        string target_dir = "";
+        int idx = target_http.LastIndexOf("/");
         if (idx != 1) {
-            targrt_dir = targrt_http.Substring(idx+1);
+            target_dir = target_http.Substring(idx+1);
 
-            idx = targrt_dir.IndexOf(".");
+            idx = target_dir.IndexOf(".");
             if (idx != -1) {
-                targrt_dir = targrt_dir.Substring(0, idx + 1);
+                target_dir = target_dir.Substring(0, idx + 1);
             }
         }
 
@@ -189,7 +189,7 @@ public class ClientTcp : MonoBehaviour {
                     if (end == -1) break;
                     string btnUMH = allText.Substring(next, end - next);
 
-                    fnames.Add(targrt_dir + ume_fnum + ".umh");
+                    fnames.Add(target_dir + ume_fnum + ".umh");
 
                     btnUMH = FileData.getNormalization(btnUMH);
                     texts.Add(btnUMH);
@@ -237,7 +237,7 @@ public class ClientTcp : MonoBehaviour {
             return;
         }
         // 次回の為のhttpsの取得
-        targrt_http = inputFieldTargetIP.text;
+        target_http = inputFieldTargetIP.text;
         StartCoroutine(GetHtmlData());
         ctrl_panel_menu();
     }
@@ -280,7 +280,7 @@ public class ClientTcp : MonoBehaviour {
         }
 
         buttonConnect.GetComponentInChildren<Text>().text = "Connect";
-        panel_object.GetComponent<Image>().color = MyColor.TCP_CLIENT_DEFAUL;
+        panel_object.GetComponent<Image>().color = MyColor.TCP_CLIENT_DEFAULT;
     }
 
     private void MyRecThread() {
@@ -328,10 +328,10 @@ public class ClientTcp : MonoBehaviour {
 
                             float[] wRecAudioChunk = My_Sound.self.recPlayBuf.getRecBuff();
                             if (wRecAudioChunk != null) {
-                                StreamRW.recieveByteBuf(stream, sndRBytes);
+                                StreamRW.receiveByteBuf(stream, sndRBytes);
                                 System.Buffer.BlockCopy(sndRBytes, 0, wRecAudioChunk, 0, sndRBytes.Length);
                             } else {
-                                StreamRW.recieveNone(stream, size);
+                                StreamRW.receiveNone(stream, size);
                             }
                         }
                     }
@@ -371,10 +371,10 @@ public class ClientTcp : MonoBehaviour {
 
     public void ToServer() {
         ctrl_panel_menu();
-        if (!SceneCtrl.sceneSever.isLoaded) {
+        if (!SceneCtrl.sceneServer.isLoaded) {
             SceneManager.LoadScene("SeverScene");
         } else {
-            SceneManager.SetActiveScene(SceneCtrl.sceneSever);
+            SceneManager.SetActiveScene(SceneCtrl.sceneServer);
             Debug.Log("ToServer");
             SceneManager.UnloadSceneAsync(SceneCtrl.sceneClient);
         }
@@ -413,7 +413,7 @@ public class ClientTcp : MonoBehaviour {
 
     private void Update() {
         if (!_isRunning && !_isRecRunning) {
-            panel_object.GetComponent<Image>().color = MyColor.TCP_CLIENT_DEFAUL;
+            panel_object.GetComponent<Image>().color = MyColor.TCP_CLIENT_DEFAULT;
             buttonConnect.GetComponentInChildren<Text>().text = "Connect";
         }
 
@@ -546,11 +546,11 @@ public class ClientTcp : MonoBehaviour {
 }
 
 public class MyColor {
-    public static Color TCP_SERVER_DEFAUL = new Color32(200, 200, 200, 255);
+    public static Color TCP_SERVER_DEFAULT = new Color32(200, 200, 200, 255);
     public static Color TCP_SERVER_START = new Color32(250, 200, 200, 255);
     public static Color TCP_SERVER_ACCEPT = new Color32(255, 255, 200, 255);
 
-    public static Color TCP_CLIENT_DEFAUL = new Color32(200, 200, 200, 255);
+    public static Color TCP_CLIENT_DEFAULT = new Color32(200, 200, 200, 255);
     public static Color TCP_CLIENT_START = new Color32(250, 200, 200, 255);
     public static Color TCP_CLIENT_CONNECT = new Color32(200, 255, 255, 255);
 
@@ -696,7 +696,7 @@ public class StreamRW {
         return true;
     }
 
-    public static void recieveByteBuf(Stream stream, byte[] buffs) {
+    public static void receiveByteBuf(Stream stream, byte[] buffs) {
         int size = buffs.Length;
         int offset = 0;
         while (size > 0) {
@@ -708,7 +708,7 @@ public class StreamRW {
             size -= readSize;
         }
     }
-    public static bool recieveNone(Stream stream, int size) {
+    public static bool receiveNone(Stream stream, int size) {
         for (int i = 0; i < size; i++) {
             if (stream.ReadByte() == -1) {
                 return false;

@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 /// </summary>
 public class SceneCtrl
 {
-    public static Scene sceneSever;
+    public static Scene sceneServer;
     public static Scene sceneClient;
 
     [RuntimeInitializeOnLoadMethod]
@@ -17,7 +17,7 @@ public class SceneCtrl
 
     static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
-        if (scene.name == "SeverScene") sceneSever = scene;
+        if (scene.name == "SeverScene") sceneServer = scene;
         if (scene.name == "ClientScene") sceneClient = scene;
     }
 }

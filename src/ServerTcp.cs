@@ -42,7 +42,7 @@ public class ServerTcp : MonoBehaviour {
         context = SynchronizationContext.Current; //メインスレッドのコンテキストを保存しておく
 
         panel_object = transform.Find("Panel").gameObject;
-        panel_object.GetComponent<Image>().color = MyColor.TCP_SERVER_DEFAUL;
+        panel_object.GetComponent<Image>().color = MyColor.TCP_SERVER_DEFAULT;
 
         Text textHost = transform.Find("TextHost").GetComponent<Text>();
         string host = Dns.GetHostName();
@@ -148,7 +148,7 @@ public class ServerTcp : MonoBehaviour {
         }
 
         buttonStart.GetComponentInChildren<Text>().text = "Start";
-        panel_object.GetComponent<Image>().color = MyColor.TCP_SERVER_DEFAUL;
+        panel_object.GetComponent<Image>().color = MyColor.TCP_SERVER_DEFAULT;
     }
 
     private void MyRecThread() {
@@ -190,10 +190,10 @@ public class ServerTcp : MonoBehaviour {
 
                             float[] wRecAudioChunk = My_Sound.self.recPlayBuf.getRecBuff();
                             if (wRecAudioChunk != null) {
-                                StreamRW.recieveByteBuf(stream, sndRBytes);
+                                StreamRW.receiveByteBuf(stream, sndRBytes);
                                 System.Buffer.BlockCopy(sndRBytes, 0, wRecAudioChunk, 0, sndRBytes.Length);
                             } else {
-                                StreamRW.recieveNone(stream, size);
+                                StreamRW.receiveNone(stream, size);
                             }
                         }
                     } else if (sepChr == 'T') {
