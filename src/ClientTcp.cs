@@ -437,7 +437,7 @@ public class ClientTcp : MonoBehaviour {
             return;
         }
         if (rw.fileName.EndsWith(".umh")) {
-            FileData fd = FileData.getFileDataWithCreating(rw.fileName);
+            FileData.getFileDataWithCreating(rw.fileName);
             return;
         }
         if (rw.fileName.EndsWith(".jpg")) {
@@ -679,7 +679,6 @@ public class StreamRW {
 
     public static bool SendMessage(Stream stream, string text) {
         if (stream == null) return false;
-        text = text.Trim();
         text = "M" + text.Trim();
         byte[] writeBytes = encoding.GetBytes(text + "\r\n");
         stream.Write(writeBytes, 0, writeBytes.Length);
