@@ -19,25 +19,25 @@ public class MyWebCamera : MonoBehaviour {
     public int rotate = 0;
 
 
-    public static string savePictureFileNmae = "picture.jpg";
-    private static Texture2D texture2DWebCom=null;
+    public static string savePictureFileName = "picture.jpg";
+    private static Texture2D texture2DWebCam=null;
     private static Texture2D texture2DN=null;
     private static Texture2D texture2DR=null;
     private static Texture2D texture2D_setFileImage=null;
     private static Texture2D texture2D_setTexture=null;
 
     private static void createTexture2D(WebCamTexture webCamTexture) {
-        Texture2D t = (texture2DWebCom != null) ? texture2DWebCom : null;
-        texture2DWebCom = new Texture2D(webCamTexture.width, webCamTexture.height, TextureFormat.ARGB32, false);
+        Texture2D t = texture2DWebCam;
+        texture2DWebCam = new Texture2D(webCamTexture.width, webCamTexture.height, TextureFormat.ARGB32, false);
         if (t != null) {
             Destroy(t); t = null;
         }
-        t = (texture2DN != null) ? texture2DN : null; /* GC */
+        t = texture2DN; /* GC */
         texture2DN = new Texture2D(webCamTexture.width, webCamTexture.height, TextureFormat.ARGB32, false);
         if (t != null) {
             Destroy(t); t = null;
         }
-        t = (texture2DR != null) ? texture2DR : null;
+        t = texture2DR;
         texture2DR = new Texture2D(webCamTexture.height, webCamTexture.width, TextureFormat.ARGB32, false);
         if (t != null) {
             Destroy(t); t = null;
@@ -72,11 +72,10 @@ public class MyWebCamera : MonoBehaviour {
             displayDownCount--;
 			return;
         }
-        if (webCamTexture != null&& texture2DWebCom != null && flagCameraDisplay) {
-            Texture2D texture2D = texture2DWebCom;
-            texture2D.SetPixels(webCamTexture.GetPixels());
-            texture2D.Apply();
-            Texture2D t = getRotateTexture(texture2D, rotate);
+        if (webCamTexture != null&& texture2DWebCam != null && flagCameraDisplay) {
+            texture2DWebCam.SetPixels(webCamTexture.GetPixels());
+            texture2DWebCam.Apply();
+            Texture2D t = getRotateTexture(texture2DWebCam, rotate);
 			sizeAdjust (rawImage, t);
             rawImage.texture = t;
         }
@@ -140,16 +139,15 @@ public class MyWebCamera : MonoBehaviour {
 	}
 	public static string saveImage(Texture2D texture){
 		var bytes = texture.EncodeToJPG ();
-		string fullpath= Panel_SelectFile.cyvemex_dir_path+"/" +savePictureFileNmae;
+		string fullpath= Panel_SelectFile.cyvemex_dir_path+"/" +savePictureFileName;
 		System.IO.File.WriteAllBytes(new System.IO.FileInfo(fullpath).FullName, bytes);
 		return fullpath;
 	}
 
 	public static string saveWebCamImage(WebCamTexture webCam,int rotate){
-		Texture2D texture2D = texture2DWebCom;
-		texture2D.SetPixels(webCam.GetPixels());
-		texture2D.Apply();
-		return MyWebCamera.saveImage (getRotateTexture (texture2D,rotate));
+		texture2DWebCam.SetPixels(webCam.GetPixels());
+		texture2DWebCam.Apply();
+		return MyWebCamera.saveImage (getRotateTexture (texture2DWebCam,rotate));
 	}
 
 	public static void setFileImage(RawImage rawImage, string filename) { 
@@ -220,24 +218,24 @@ public class MyWebCamera : MonoBehaviour {
 			t2Dw = new Texture2D (wd, ht, TextureFormat.RGBA32, false);
 
 		}
-        Texture2D t2daa=createTexture2DByFile(fnameFull);
-        if(t2Dw==null&&t2daa!=null){
-            int wd = t2daa.width;
-            int ht = t2daa.height;
+        Texture2D t2dFull=createTexture2DByFile(fnameFull);
+        if(t2Dw==null&&t2dFull!=null){
+            int wd = t2dFull.width;
+            int ht = t2dFull.height;
             t2Dw = new Texture2D (wd, ht, TextureFormat.RGBA32, false);
         }
 
 		if(t2Dw==null)
 		{
             Destroy(t2d); t2d=null;
-            Destroy(t2daa); t2daa = null;
+            Destroy(t2dFull); t2dFull = null;
             return;
 		}
 
 		RenderTexture currentRT = RenderTexture.active;
-		if (t2daa != null) {
-			rt = new RenderTexture (t2daa.width, t2daa.height, 32);
-			Graphics.Blit (t2daa, rt);
+		if (t2dFull != null) {
+			rt = new RenderTexture (t2dFull.width, t2dFull.height, 32);
+			Graphics.Blit (t2dFull, rt);
 			RenderTexture.active = rt;
 			t2Dw.ReadPixels (new Rect (0,0, rt.width,rt.height), 0, 0);
 			t2Dw.Apply();
@@ -245,7 +243,7 @@ public class MyWebCamera : MonoBehaviour {
 			Destroy (rt);
 		}
 		if (t2d != null) {
-			drowFrame (t2d, new Color (0f, 1f, 1f, 1f));
+			drawFrame (t2d, new Color (0f, 1f, 1f, 1f));
 			rt = new RenderTexture (t2d.width / 3, t2d.height / 3, 32);
 			Graphics.Blit (t2d, rt);
 			RenderTexture.active = rt;
@@ -257,13 +255,13 @@ public class MyWebCamera : MonoBehaviour {
 		rawImage.texture = t2Dw;
 		rawImage.gameObject.SetActive(true);
         Destroy(t2d); t2d=null;
-        Destroy(t2daa); t2daa = null;
+        Destroy(t2dFull); t2dFull = null;
         if (texture2D_setTexture != null) {
             Destroy(texture2D_setTexture);texture2D_setTexture=null;
         }
         texture2D_setTexture=t2Dw;
     }
-	public static void drowFrame(Texture2D tex,Color color){
+	public static void drawFrame(Texture2D tex,Color color){
 		for (int x = 0; x < tex.width; x++) {
 			for (int i = 1; i < 6; i++) {
 				tex.SetPixel (x, i - 1, color);

@@ -199,9 +199,9 @@ public class ServerTcp : MonoBehaviour {
                     } else if (sepChr == 'T') {
                         // 撮影してクライアントへ送り返す
                         context.Post((object state) => {
-                            MyWebCamera.savePictureFileNmae = "serverpicture.jpg";
+                            MyWebCamera.savePictureFileName = "serverpicture.jpg";
                             bool taken = MyWebCamera.doTakePicture();
-                            MyWebCamera.savePictureFileNmae = "picture.jpg";
+                            MyWebCamera.savePictureFileName = "picture.jpg";
                             if (taken) {
                                 StreamRW.SendFile(stream, "serverpicture.jpg", 'f');
                             }
