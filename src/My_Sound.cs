@@ -21,7 +21,7 @@ public class My_Sound : MonoBehaviour
     /// <summary>
     /// 4096 / 16000 / 2 is about 0.128 s, which is half the time one buffer lasts.
     /// </summary>
-    private float secPlaypriod = (float)RSBSIZE / 16000f /2f; // 再生周期
+    private float secPlayPeriod = (float)RSBSIZE / Frequency /2f; // 再生周期
 
     public static int RSBSIZE = 4096;
     private float[][] buffers = new float[5][] { new float[RSBSIZE], new float[RSBSIZE], new float[RSBSIZE], new float[RSBSIZE], new float[RSBSIZE] };
@@ -78,7 +78,7 @@ public class My_Sound : MonoBehaviour
         {
             // Waiting slightly less than the half period means play is checked about twice per
             // buffer, so playback keeps up with incoming data.
-            yield return new WaitForSeconds(this.secPlaypriod * 0.99f);
+            yield return new WaitForSeconds(this.secPlayPeriod * 0.99f);
         }
         excPlayCoroutine = false;
     }
@@ -186,7 +186,7 @@ public class My_Sound : MonoBehaviour
 
         // The queue depth picks the threshold: with 2 to 5 buffers in use, i is 0 to 3, and with more
         // it stays at 3. When fewer than 2 are in use, every buffer is sent.
-        int i = System.Math.Min(this.number_used_buffers - 1 - 1, varThresholds.Length - 1);
+        int i = System.Math.Min(this.number_used_buffers - 2, varThresholds.Length - 1);
         if (i >= 0)
         {
             float v = variance(buffers[idx_buffers]);
@@ -336,7 +336,6 @@ public class My_Sound : MonoBehaviour
         if (this.soundVarThreshold == 0) return; // 整理して画面に表示する表示データがないなら何もしない
 
         GUIStyle style = new GUIStyle(GUI.skin.label) { fontSize = 32 };
-        GUIStyleState gstyle = style.normal;
         string s = string.Format("Threshold={0:F5} Var={1:F5}", this.soundVarThreshold, this.soundVar);
         GUI.Label(new Rect(50, 0, 700, 50), s, style);
     }
@@ -361,7 +360,7 @@ public class SoundBuff {
     {
         // Returns null when all 5 slots are full, and the caller must then drop the incoming
         // block.
-        if (5 <= this.count) return null;
+        if (this.buffers.Length <= this.count) return null;
 
         this.count++;
         int i = this.idx_rec;
