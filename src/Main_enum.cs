@@ -31,4 +31,4 @@ public enum SelectMode
     MOVE,
     EXEC,
 }
-internal delegate void ReciveAction(string msg);
+internal delegate void ReceiveAction(string msg);

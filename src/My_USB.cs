@@ -22,7 +22,7 @@ public class My_USB : MonoBehaviour {
 	public static GameObject gameObject_Panel_USB;
 	public static InputField input_V_ID;
 	public static InputField input_P_ID;
-	public static Toggle tagle_usb_auto;
+	public static Toggle toggle_usb_auto;
 	private static int checkIntervalFrame = 0;
 	// 自分でアタッチした SerialPortUtility.SerialPortUtilityPro スクリプトのオブジェクト
 	public GameObject seirialPortObj;
@@ -30,12 +30,12 @@ public class My_USB : MonoBehaviour {
 	private SerialPortUtilityPro.DeviceInfo[] devicelist;
 
 	class AdcBinaryToFile {
-		private string[] prefixs = { "\r\nADC_START" };
-		private int prefixs_size;
+		private string[] prefixes = { "\r\nADC_START" };
+		private int prefixes_size;
 		private int IndexOfKey (byte[] buf, int iStart) {
-			byte[] cs = Encoding.ASCII.GetBytes (prefixs [0]);
-			prefixs_size = cs.Length;
-			for (int i = 0; i < buf.Length - prefixs_size; i++) {
+			byte[] cs = Encoding.ASCII.GetBytes (prefixes [0]);
+			prefixes_size = cs.Length;
+			for (int i = 0; i < buf.Length - prefixes_size; i++) {
 				int j = 0;
 				for (; j < cs.Length; j++) {
 					if (cs [j] != buf [i + j])
@@ -59,7 +59,7 @@ public class My_USB : MonoBehaviour {
 				try {
 					int iKey = IndexOfKey(buf, 0);
 					if (iKey != -1) {
-						int i = iKey + prefixs_size;
+						int i = iKey + prefixes_size;
 						for (; i < buf.Length && buf [i] != (byte)'\n'; i++) {
 						}
 						if (i == buf.Length) {
@@ -152,10 +152,10 @@ public class My_USB : MonoBehaviour {
 		gameObject_Panel_USB = GameObject.Find ("Canvas").transform.Find ("Panel_USB").gameObject;
 		input_V_ID = gameObject_Panel_USB.transform.Find ("InputFieldVendorID").GetComponent<InputField> ();
 		input_P_ID = gameObject_Panel_USB.transform.Find ("InputFieldProductID").GetComponent<InputField> ();
-		tagle_usb_auto = gameObject_Panel_USB.transform.Find ("ToggleAuto").GetComponent<Toggle> ();
+		toggle_usb_auto = gameObject_Panel_USB.transform.Find ("ToggleAuto").GetComponent<Toggle> ();
 		input_V_ID.text = myVendorID;
 		input_P_ID.text = myProductID;
-		tagle_usb_auto.isOn = usb_auto_open;
+		toggle_usb_auto.isOn = usb_auto_open;
 		seirialPortObj = GameObject.Find ("SeirialPortObj");
 		usb_port = seirialPortObj.GetComponent<SerialPortUtilityPro> ();
 		usbMyState = UsbMyState.GetList;
@@ -198,7 +198,7 @@ public class My_USB : MonoBehaviour {
 			usb_port.ProductID = myProductID;
 			usb_port.SerialNumber = "";
 			flag = true;
-			usbMsg = (devicelist == null) ? "Device list acquisition failure" : ("Error usb check Connect");;
+			usbMsg = (devicelist == null) ? "Device list acquisition failure" : ("Error usb check Connect");
 		}
 		return flag;
 	}
@@ -208,8 +208,8 @@ public class My_USB : MonoBehaviour {
 		usbMsg = "usb initialize";
 		usb_port.SystemEventObject.RemoveListener (SystemEvent_proc);
 		usb_port.SystemEventObject.AddListener (SystemEvent_proc);
-		usb_port.ReadCompleteEventObject.RemoveListener (ReadComprateString);
-		usb_port.ReadCompleteEventObject.AddListener (ReadComprateString);
+		usb_port.ReadCompleteEventObject.RemoveListener (ReadCompleteString);
+		usb_port.ReadCompleteEventObject.AddListener (ReadCompleteString);
 
 		usb_port.OpenMethod = SerialPortUtilityPro.OpenSystem.USB;
 		usb_port.BaudRate = 115200;
@@ -265,7 +265,7 @@ public class My_USB : MonoBehaviour {
 
 	private void Update () {
 		try {
-			SubReciveActionIfUsbData ();
+			SubReceiveActionIfUsbData ();
 		} catch (Exception e) {
 			Debug.Log (e.ToString ());
 		}
@@ -339,16 +339,16 @@ public class My_USB : MonoBehaviour {
 	// このメソッドはそのスレッドから呼び出されてくるので、
 	// (Unity を操作する場合は)メインスレッドに回さないといけません
 	// Update メソッドなどをポーリングさせておいて そこから録打たせましょう
-	public void SystemEvent_proc (SerialPortUtilityPro usb_port, string messgae) {
-		usbMsg = "SysEvent:" + messgae;
-		if (messgae == "CLOSED") {
+	public void SystemEvent_proc (SerialPortUtilityPro usb_port, string message) {
+		usbMsg = "SysEvent:" + message;
+		if (message == "CLOSED") {
 			usbMyState = UsbMyState.GetList;
-		} else if (messgae == "DISCONNECT_ERROR") {
+		} else if (message == "DISCONNECT_ERROR") {
 			StartCoroutine (Close_And_Init_Usb_port ());
 			
-		} else if (messgae == "OPENED") {
+		} else if (message == "OPENED") {
 			gameObject_Panel_USB.SetActive (false);
-		} else if (messgae == "OPEN_ERROR") {
+		} else if (message == "OPEN_ERROR") {
 			usbMsg = "OpenError:["+usb_port.VendorID+","+usb_port.ProductID+"]";
 			StartCoroutine (Close_And_Init_Usb_port ());
 		}
@@ -358,17 +358,17 @@ public class My_USB : MonoBehaviour {
 	// このメソッドはそのスレッドから呼び出されてくるので、
 	// (Unity を操作する場合は)メインスレッドに回さないといけません
 	// Update メソッドなどをポーリングさせておいて そこから録打たせましょう
-	public void ReadComprateString (object data) {
+	public void ReadCompleteString (object data) {
 		byte[] buf = data as byte[];
 		string str = binToFile.readData (buf);
 		if (str == "") {
 			return;
 		}
-		Debug.Log ("=================ReadComprateString:" + str);
-		SubReciveAction (str);
+		Debug.Log ("=================ReadCompleteString:" + str);
+		SubReceiveAction (str);
 	}
 
-	static void SubReciveAction__ (string msg) {
+	static void SubReceiveAction__ (string msg) {
 		if (ServerTcp._isRecRunning) {
 			ServerTcp.SendText (msg);
 			ServerTcp.set_inputFieldRec (msg);
@@ -377,7 +377,7 @@ public class My_USB : MonoBehaviour {
 		}
 	}
 
-	private void SubReciveAction (string msg) {
+	private void SubReceiveAction (string msg) {
 		if (!QueueBuffer.Is_Full (msgRecBuff)) {
 			QueueBuffer.SetBuff (msgRecBuff, msg);
 		} else {
@@ -385,7 +385,7 @@ public class My_USB : MonoBehaviour {
 		}
 	}
 
-	private void SubReciveActionIfUsbData () {
+	private void SubReceiveActionIfUsbData () {
 		string send_str = "";
 		int i = actionUsbData.IndexOf ("\n");
 		if (i == -1) {
@@ -427,12 +427,12 @@ public class My_USB : MonoBehaviour {
 	public  void OnClick_USB_Set () {
 		myVendorID = input_V_ID.text.Trim ().ToUpper ();
 		myProductID = input_P_ID.text.Trim ().ToUpper ();
-		Main.Put (MainEnum.usb_auto_flag.ToString(), tagle_usb_auto.isOn ? "True" : "False");
+		Main.Put (MainEnum.usb_auto_flag.ToString(), toggle_usb_auto.isOn ? "True" : "False");
 		Main.Put (MainEnum.usb_vendorID.ToString(), myVendorID);
 		Main.Put (MainEnum.usb_productID.ToString(), myProductID);
 		Main.Store ();
 		gameObject_Panel_USB.SetActive (false);
-		if (tagle_usb_auto.isOn != My_USB.usb_auto_open) {
+		if (toggle_usb_auto.isOn != My_USB.usb_auto_open) {
 			My.usbMyState = UsbMyState.RequestResset;
 		}
 		StartCoroutine (Close_And_Init_Usb_port ());
