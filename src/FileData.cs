@@ -39,7 +39,7 @@ public class FileData
     public My_Button_CMD my_Button_CMD;
     public bool useFlag;
     public string fname;
-    public bool flagUpade;
+    public bool flagUpdate;
 
     // ファイル名をキーにしてクラスを管理する
     private FileData(string fname)
@@ -49,7 +49,7 @@ public class FileData
         // getFileDataWithCreating.
         FileData.dic.Add(fname, this);
         // A new entry starts dirty so that the first saveUseFile writes its first line.
-        this.flagUpade = true;
+        this.flagUpdate = true;
     }
 
     // ファイル名（fname）をキーにしてデータフィールドを作成
@@ -178,9 +178,9 @@ public class FileData
         // コマンド実行エリアの入力フィールドを更新しない
         if (this.inputField == null) return;
         // 更新フラグが無効
-        if (!this.flagUpade) return;
+        if (!this.flagUpdate) return;
         // 更新フラグを無効にする
-        this.flagUpade = false;
+        this.flagUpdate = false;
         // 実行ボタンの座標位置情報をデータフィールドに保存する
         if (this.myButtonCmd != null)
         {

@@ -26,7 +26,7 @@ public class My_Button_CMD : MonoBehaviour
 		{
 			if (downFlag)
 			{
-                fileData.flagUpade=true;
+                fileData.flagUpdate=true;
 
 				RectTransform parent_rt = button.transform.root.gameObject.GetComponent<RectTransform>();
 

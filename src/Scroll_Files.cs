@@ -26,7 +26,7 @@ public class Scroll_Files : MonoBehaviour {
                 fd.inputField.text = fd.btnText;
                 // ラベルを編集したら、次の保存でファイルの1行目を書き直す
                 fd.inputField.onValueChanged.AddListener((string text) => {
-                    fd.flagUpade = true;
+                    fd.flagUpdate = true;
                 });
 
                 // 実行ボタン（ルートのキャンバスの範囲で移動する）
