@@ -146,9 +146,8 @@ public class My_USB : MonoBehaviour {
 		My = this;
 		Main.Restore ();
 		usb_auto_open = Main.Get (MainEnum.usb_auto_flag.ToString ()) == "True";
-		string vid = Main.Get (MainEnum.usb_vendorID.ToString ()), pid = Main.Get (MainEnum.usb_productID.ToString ());
-		myVendorID = (vid != "") ? vid : myVendorID;
-		myProductID = (pid != "") ? pid : myProductID;
+		myVendorID = Main.Get (MainEnum.usb_vendorID.ToString ());
+		myProductID = Main.Get (MainEnum.usb_productID.ToString ());
 		gameObject_Panel_USB = GameObject.Find ("Canvas").transform.Find ("Panel_USB").gameObject;
 		input_V_ID = gameObject_Panel_USB.transform.Find ("InputFieldVendorID").GetComponent<InputField> ();
 		input_P_ID = gameObject_Panel_USB.transform.Find ("InputFieldProductID").GetComponent<InputField> ();
